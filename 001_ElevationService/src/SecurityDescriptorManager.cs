@@ -328,13 +328,13 @@ namespace ElevationService
         private const int SECURITY_DESCRIPTOR_REVISION = 1; // Basic security descriptor format revision
 
         // Well-known SID types used for identifying common Windows principals/groups
-        private const int WinBuiltinUsersSid = 1; // Local Users group
+        private const int WinBuiltinUsersSid = 27; // Local Users group
         /// <summary>
         /// These numbers are WELL_KNOWN_SID_TYPE enum values passed straight to CreateWellKnownSid,
         /// so they must match that enum.
         /// </summary>
-        private const int WinBuiltinAdministratorsSid = 2; // Local Administrators group
-        private const int WinLocalSystemSid = 5; // Local System account
+        private const int WinBuiltinAdministratorsSid = 26; // Local Administrators group
+        private const int WinLocalSystemSid = 22; // Local System account
 
         /// <summary>
         ///     The SECURITY_ATTRIBUTES structure contains the security descriptor for an object and specifies whether

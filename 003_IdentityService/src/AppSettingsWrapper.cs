@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Ports;
 using System.Configuration;
 using System.Diagnostics;
-using SharedClasses;
 
 namespace IdentityService
 {
@@ -458,7 +457,7 @@ namespace IdentityService
         /// </summary>
         private static void RecoverFromConfigurationErrorsException(ConfigurationErrorsException ex)
         {
-            EventLogger.WriteToEventLog("Failed to read app configuration", ex, EventLogEntryType.Error, EventLogMessageId.ConfigurationReadFailed);
+            EventLogger.WriteToEventLog("Failed to read app configuration", ex, EventLogEntryType.Error, EventLogMessageId.AppConfigurationRead);
 
             // Delete the bad config file
             if (DeleteConfigurationUsingException(ex))
@@ -473,7 +472,7 @@ namespace IdentityService
                 }
                 catch (Exception ex2)
                 {
-                    EventLogger.WriteToEventLog("Failed to clean app configuration", ex2, EventLogEntryType.Error, EventLogMessageId.ConfigurationCleanFailed);
+                    EventLogger.WriteToEventLog("Failed to clean app configuration", ex2, EventLogEntryType.Error, EventLogMessageId.AppConfigurationClean);
 
                     Console.WriteLine("Unable to clean settings, restarting VelveTor: {0}", ex2);
                     Environment.Exit(2);
@@ -481,7 +480,7 @@ namespace IdentityService
             }
             else
             {
-                EventLogger.WriteToEventLog("Failed to recover app configuration", EventLogEntryType.Error, EventLogMessageId.ConfigurationRecoveryFailed);
+                EventLogger.WriteToEventLog("Failed to recover app configuration", EventLogEntryType.Error, EventLogMessageId.AppConfigurationDelete);
 
                 Console.WriteLine("Unable to delete settings, restarting VelveTor");
                 Environment.Exit(2);

@@ -30,7 +30,7 @@ namespace IdentityService
 
         public string Value { get; private set; }
 
-        public bool UseIdentityCache { get; private set; }
+        public bool UseIdentityCache => !NonCacheableSourceNames.Contains(Name);
 
         IdentitySource() { }
 
@@ -52,7 +52,6 @@ namespace IdentityService
             }
             Name = name.Trim().ToUpper();
             Value = value?.Trim();
-            UseIdentityCache = !NonCacheableSourceNames.Contains(Name);
         }
 
         /// <summary>

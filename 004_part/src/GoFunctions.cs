@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using IdentityService;
 
 // Define the static class for Go functions
 public static class GoFunctions
