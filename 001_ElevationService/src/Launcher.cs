@@ -18,23 +18,19 @@ namespace ElevationService
         /// <summary>
         ///     Starts the app in the session unless it already runs there
         /// </summary>
-        /// <returns>true if the app runs or was started, false if starting it failed</returns>
-        public bool CheckLaunchApp(int sessionId)
+        public void CheckLaunchApp(int sessionId)
         {
             try
             {
-                if (WindowsSessions.IsProcessRunningInSession(sessionId, Constants.AppExePath))
+                if (!WindowsSessions.IsProcessRunningInSession(sessionId, Constants.AppExePath))
                 {
-                    return true;
+                    LaunchApp(sessionId);
                 }
-                LaunchApp(sessionId);
-                return true;
             }
             catch (Exception ex)
             {
                 logger.Log($"Failed to launch app in session {sessionId}", ex);
                 EventLogger.WriteToEventLog($"Failed to launch app in session {sessionId}", ex);
-                return false;
             }
         }
 

@@ -19,7 +19,7 @@ int GetUserNameExW(int format, uint16_t *buffer, uint32_t *size)
     const char *domain = getenv("STUB_DOMAIN");
     char name[1024] = "";
     if (format == 3 && pw)
-        strncat(name, pw->pw_gecos, strcspn(pw->pw_gecos, ",") < 1000 ? strcspn(pw->pw_gecos, ",") : 1000);
+        snprintf(name, sizeof name, "%.*s", (int)strcspn(pw->pw_gecos, ","), pw->pw_gecos);
     else if (format == 8 && pw && domain && *domain)
         snprintf(name, sizeof name, "%s@%s", pw->pw_name, domain);
     else if (format != 3 && format != 8)
