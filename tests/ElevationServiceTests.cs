@@ -213,7 +213,9 @@ namespace Tests
             {
                 try
                 {
-                    var path = sleep.MainModule.FileName;
+                    // Process.Start can return before the child has exec'd, while it is still Mono.
+                    Assert.True(TestSupport.WaitFor(() => System.Diagnostics.Process.GetProcessById(sleep.Id).ProcessName == "sleep"));
+                    var path = System.Diagnostics.Process.GetProcessById(sleep.Id).MainModule.FileName;
                     Assert.True(WindowsSessions.IsProcessRunningInSession(0, path));
                     Assert.False(WindowsSessions.IsProcessRunningInSession(0, Path.Combine(root, Path.GetFileName(path))));
                 }
