@@ -175,7 +175,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ProtectedSecurityAttributes_DenyUsersFirst_ThenAllowSystemAndAdministrators()
+        public void ProtectedSecurityAttributes_AllowSystemAndAdministratorsFirst_ThenDenyUsers()
         {
             var protection = new SecurityDescriptorManager(new Logger()).CreateProtectedSecurityAttributes();
             Assert.True(protection.HasValue);
@@ -197,7 +197,8 @@ namespace Tests
                     aces[i] = (Marshal.ReadByte(ace), new SecurityIdentifier(sid, 0).Value);
                     ace += size;
                 }
-                Assert.Equal(new[] { ((byte)1, "S-1-5-32-545"), ((byte)0, "S-1-5-18"), ((byte)0, "S-1-5-32-544") }, aces);
+                // Administrators and SYSTEM are members of Users too, so their allow ACEs must come first.
+                Assert.Equal(new[] { ((byte)0, "S-1-5-18"), ((byte)0, "S-1-5-32-544"), ((byte)1, "S-1-5-32-545") }, aces);
             }
             finally
             {
@@ -263,6 +264,19 @@ namespace Tests
             var supervisor = new AppSessionSupervisor(logger,
                 new Launcher(logger, new SecurityDescriptorManager(logger)), new SessionManager(logger));
             Assert.Contains("Failed to check user sessions", TestSupport.CaptureConsole(supervisor.CheckSessions));
+        }
+
+        [Fact]
+        public void Logger_WritesAPlainMessageWithBracesAsItIs_AndFormatsOnlyWithArguments()
+        {
+            var output = TestSupport.CaptureConsole(() =>
+            {
+                var logger = new Logger();
+                logger.Log("Config {not a placeholder}");
+                logger.Log("Session {0}", 2);
+            });
+            Assert.Contains(": Config {not a placeholder}", output);
+            Assert.Contains(": Session 2", output);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -176,6 +177,20 @@ namespace Tests
             AppSettingsWrapper.SetManagedSource("AD_UPN");
             IdentityService.Properties.Settings.Default.Reload();
             Assert.Equal("AD_UPN", AppSettingsWrapper.GetManagedSource());
+
+            // A file it can't delete is reported as kept, so recovery ends the process (exit 2).
+            var kept = Path.Combine(TestSupport.NewTempDir(), "user.config");
+            File.WriteAllText(kept, "<configuration><broken");
+            TestSupport.Run("chattr", $"+i \"{kept}\"");
+            try
+            {
+                var delete = typeof(AppSettingsWrapper).GetMethod("DeleteConfigurationUsingException", BindingFlags.NonPublic | BindingFlags.Static);
+                Assert.False((bool)delete.Invoke(null, new object[] { new ConfigurationErrorsException("broken", kept, 1) }));
+            }
+            finally
+            {
+                TestSupport.Run("chattr", $"-i \"{kept}\"");
+            }
         }
     }
 }

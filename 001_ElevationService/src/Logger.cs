@@ -78,21 +78,21 @@ namespace ElevationService
         /// <param name="args">object for message format</param>
         public void Log(string _message, params object[] args)
         {
-            // add timestamp
-            var message = DateTime.Now.ToString("yyyy-MM-dd--HH-mm-ss") + ": " + _message;
+            // add timestamp. The message is a composite format string only when args are given,
+            // so literal braces in a plain message are written as they are.
+            var message = DateTime.Now.ToString("yyyy-MM-dd--HH-mm-ss") + ": " +
+                          (args.Length == 0 ? _message : string.Format(_message, args));
 
             // we want to make sure that two logging events don't happen on the same line at the same time.
             lock (this)
             {
-                // The message is used as a composite format string, so literal braces in a message
-                // with no args can throw a FormatException.
-                Console.WriteLine(message, args);
+                Console.WriteLine(message);
 
                 if (writer != null)
                 {
                     // The file gets the same formatted line as the console, under the same lock,
                     // so lines from different threads never interleave.
-                    writer.WriteLine(message, args);
+                    writer.WriteLine(message);
 
                     // write output out right away
                     writer.Flush();

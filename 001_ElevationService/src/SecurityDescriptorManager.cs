@@ -126,15 +126,6 @@ namespace ElevationService
                             $"Failed to initialize ACL. Error: {Marshal.GetLastWin32Error()}");
                     }
 
-                    // Add denied ACE for standard users (this ACE type denies certain access rights)
-                    if (!AddAccessDeniedAce(_acl, ACL_REVISION, DENIED_ACCESS_RIGHTS, _usersSid))
-                    {
-                        // The deny ACE is added first on purpose. Windows checks ACEs in order, so
-                        // a deny placed after a matching allow would have no effect.
-                        throw new InvalidOperationException(
-                            $"Failed to add deny ACE for Users. Error: {Marshal.GetLastWin32Error()}");
-                    }
-
                     // Add allowed ACEs for System
                     if (!AddAccessAllowedAce(_acl, ACL_REVISION, PROCESS_ALL_ACCESS, _systemSid))
                     {
@@ -147,6 +138,16 @@ namespace ElevationService
                     {
                         throw new InvalidOperationException(
                             $"Failed to add allow ACE for Administrators. Error: {Marshal.GetLastWin32Error()}");
+                    }
+
+                    // Add denied ACE for standard users (this ACE type denies certain access rights)
+                    if (!AddAccessDeniedAce(_acl, ACL_REVISION, DENIED_ACCESS_RIGHTS, _usersSid))
+                    {
+                        // The deny ACE is added after the allow ACEs on purpose. Windows checks ACEs
+                        // in order, and Administrators and SYSTEM are members of Users too, so a
+                        // deny placed first would deny them as well.
+                        throw new InvalidOperationException(
+                            $"Failed to add deny ACE for Users. Error: {Marshal.GetLastWin32Error()}");
                     }
 
                     // Allocate and initialize security descriptor

@@ -84,7 +84,7 @@ namespace ElevationService
             public string pWinStationName;          // Name of WinStation this session is connected to
             public WTS_CONNECTSTATE_CLASS State;    // Session state
         }
-        [DllImport("wtsapi32.dll", SetLastError = true)]
+        [DllImport("wtsapi32.dll", SetLastError = true, CharSet = CharSet.Auto)]
         private static extern bool WTSEnumerateSessions(
             nint hServer,
             int Reserved,
@@ -113,17 +113,34 @@ namespace ElevationService
             string fullPath = Path.GetFullPath(appPath);
 
             var processes = Process.GetProcessesByName(appName);
-            foreach (var process in processes)
+            try
             {
-                // The path check stops a same-named executable from another folder from counting.
-                // MainModule can throw for processes this account cannot inspect.
-                if (process.SessionId == sessionId &&
-                    process.MainModule.FileName.Equals(fullPath, StringComparison.OrdinalIgnoreCase))
+                foreach (var process in processes)
                 {
-                    return true;
+                    // The path check stops a same-named executable from another folder from counting.
+                    // MainModule throws for processes this account cannot inspect, or that have
+                    // exited since the enumeration; those are skipped.
+                    try
+                    {
+                        if (process.SessionId == sessionId &&
+                            process.MainModule.FileName.Equals(fullPath, StringComparison.OrdinalIgnoreCase))
+                        {
+                            return true;
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+                return false;
+            }
+            finally
+            {
+                foreach (var process in processes)
+                {
+                    process.Dispose();
                 }
             }
-            return false;
         }
 
         public static string GetSessionIdentityName(nint hToken)

@@ -17,7 +17,7 @@ public class EncryptedPreferences
             //Encrypt the data using DataProtectionScope.CurrentUser. The result can be decrypted
             //  only by the same current user.
             byte[] encryptedBytes = ProtectedData.Protect(Encoding.ASCII.GetBytes(uuid), s_additionalEntropy, DataProtectionScope.CurrentUser);
-            RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingsBaseKey, true);
+            using RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingsBaseKey, true);
             if (key == null)
             {
                 return false;
@@ -42,7 +42,7 @@ public class EncryptedPreferences
 
     public static string GetEncryptionPassphrase()
     {
-        RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingsBaseKey, true);
+        using RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingsBaseKey, true);
         if (key == null)
         {
             return null;

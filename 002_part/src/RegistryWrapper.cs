@@ -22,7 +22,7 @@ public class RegistryWrapper
     // Prep the node for writing user values. This is needed for our encryption key
     public static void PrepRegistryForUserSettings()
     {
-        Registry.CurrentUser.CreateSubKey(RegistryKey.Settings);
+        Registry.CurrentUser.CreateSubKey(RegistryKey.Settings)?.Dispose();
     }
 
     public static bool ReadBoolPolicy(PolicyValueName name, bool defaultValue)

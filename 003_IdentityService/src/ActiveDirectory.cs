@@ -13,10 +13,11 @@ namespace IdentityService
     {
         public static UserPrincipal GetUserPrincipal()
         {
-            ManagementObjectSearcher search = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
+            using ManagementObjectSearcher search = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
+            using ManagementObjectCollection results = search.Get();
             // Takes the first Win32_ComputerSystem row. Its UserName is passed unchanged to
             // FindByIdentity against the current domain.
-            string userName = (string)search.Get().Cast<ManagementBaseObject>().First()["UserName"];
+            string userName = (string)results.Cast<ManagementBaseObject>().First()["UserName"];
             return UserPrincipal.FindByIdentity(new PrincipalContext(ContextType.Domain), userName);
         }
 

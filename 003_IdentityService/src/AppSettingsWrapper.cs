@@ -512,17 +512,26 @@ namespace IdentityService
             if (!string.IsNullOrEmpty(configFile) && File.Exists(configFile))
             {
                 FileInfo fileInfo = new FileInfo(configFile);
-                // The watcher is created before the delete so a deletion that completes late is
-                // still observed.
-                FileSystemWatcher watcher = new FileSystemWatcher(fileInfo.Directory.FullName, fileInfo.Name);
-                File.Delete(configFile);
+                // The watcher is created before the delete, so it is ready for a deletion that
+                // completes late.
+                using FileSystemWatcher watcher = new FileSystemWatcher(fileInfo.Directory.FullName, fileInfo.Name);
+                try
+                {
+                    File.Delete(configFile);
+                }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                {
+                    // A locked or protected file stays, and the caller ends the process.
+                    return false;
+                }
                 deleted = true;
                 // File.Delete can return while the file still exists if another handle keeps it
-                // open. In that case, block until the deleted event arrives; WaitForChanged is
-                // called with no timeout, so this waits indefinitely.
-                if (File.Exists(configFile))
+                // open. In that case, wait for the deleted event. The watcher only observes while
+                // WaitForChanged runs, so each wait is one second long and the file is checked
+                // again after it, in case the deletion completed before the wait began.
+                while (File.Exists(configFile))
                 {
-                    watcher.WaitForChanged(WatcherChangeTypes.Deleted);
+                    watcher.WaitForChanged(WatcherChangeTypes.Deleted, 1000);
                 }
             }
             return deleted;

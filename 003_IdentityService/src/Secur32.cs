@@ -7,7 +7,7 @@ namespace IdentityService
 {
     public class Secur32
     {
-        [DllImport("secur32.dll", CharSet = CharSet.Unicode)]
+        [DllImport("secur32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern int GetUserNameEx(int nameFormat, StringBuilder userName,
             ref int userNameSize);
 

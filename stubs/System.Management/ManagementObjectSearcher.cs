@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 
 namespace System.Management
 {
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         private readonly string queryString;
 
@@ -41,9 +41,14 @@ namespace System.Management
             }
             return new ManagementObjectCollection(new ManagementBaseObject(computer));
         }
+
+        // No WMI connection is held here, so there is nothing to release.
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly ManagementBaseObject[] objects;
 
@@ -53,6 +58,10 @@ namespace System.Management
         }
 
         public IEnumerator GetEnumerator() => objects.GetEnumerator();
+
+        public void Dispose()
+        {
+        }
     }
 
     public class ManagementBaseObject
