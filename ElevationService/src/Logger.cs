@@ -27,7 +27,7 @@ namespace ElevationService
             catch (Exception ex)
             {
                 EventLogger.WriteToEventLog("Failed to read ServiceDebugLogPath registry value", ex,
-                    EventLogEntryType.Warning, (EventLogMessageId)100);
+                    EventLogEntryType.Warning, EventLogMessageId.Generic);
             }
 
             // An empty path means file logging is off. The writer then stays null and Log writes
@@ -48,14 +48,14 @@ namespace ElevationService
                     Directory.CreateDirectory(logFileDir);
                     writer = new StreamWriter(logFilePath);
                     EventLogger.WriteToEventLog("Writing logs to " + logFilePath, EventLogEntryType.Information,
-                        (EventLogMessageId)100);
+                        EventLogMessageId.Generic);
                 }
                 catch (Exception ex)
                 {
                     // A bad or unwritable path is reported to the event log and the service
                     // carries on without a file.
                     EventLogger.WriteToEventLog("Failed to create log file " + logFilePath, ex,
-                        EventLogEntryType.Warning, (EventLogMessageId)100);
+                        EventLogEntryType.Warning, EventLogMessageId.Generic);
                 }
             }
         }

@@ -34,7 +34,7 @@ namespace ElevationService
                 {
                     logger.Log("Failed to create Security Descriptor for process protection");
                     EventLogger.WriteToEventLog("Failed to create Security Descriptor for process protection",
-                        EventLogEntryType.Warning, (EventLogMessageId)106);
+                        EventLogEntryType.Warning, EventLogMessageId.ProtectProcess);
                     // The descriptor owns unmanaged SIDs, the ACL and the security descriptor, so
                     // it must be freed here before returning.
                     secDesc.Dispose();
@@ -62,7 +62,7 @@ namespace ElevationService
             {
                 logger.Log("Exception creating protected security attributes: " + ex.Message);
                 EventLogger.WriteToEventLog("Exception creating protected security attributes: " + ex.Message,
-                    ex, EventLogEntryType.Error, (EventLogMessageId)106);
+                    ex, EventLogEntryType.Error, EventLogMessageId.ProtectProcess);
                 // Callers get null on any exception, the same as the explicit failure path, so
                 // they need only one check.
                 return default;
