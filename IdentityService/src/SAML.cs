@@ -85,15 +85,13 @@ namespace IdentityService
 
         static string GetProxyUserEmail()
         {
-            IntPtr intptrRet = GetUserEmailAddress();
             // Reads the returned native buffer as an ANSI string. A null pointer gives null.
-            return Marshal.PtrToStringAnsi(intptrRet);
+            return Marshal.PtrToStringAnsi(GetUserEmailAddress());
         }
 
         static string GetProxyCurrentSAMLKey()
         {
-            IntPtr intptrRet = GetCurrentSAMLKey();
-            return Marshal.PtrToStringAnsi(intptrRet);
+            return Marshal.PtrToStringAnsi(GetCurrentSAMLKey());
         }
 
         [DllImport("sharednetworkextension.dll", CallingConvention = CallingConvention.StdCall, CharSet = CharSet.Unicode)]
