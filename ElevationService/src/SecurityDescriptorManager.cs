@@ -109,9 +109,7 @@ namespace ElevationService
 
                     // Allocate and initialize ACL (buffer is this size because it needs to fit 3 seperete
                     // SIDs inside of it, the actual size of the ACL structure is 8 bytes + however many SID it contains)
-                    _acl = LocalAlloc(0, PROCESS_QUERY_INFORMATION);
-                    // PROCESS_QUERY_INFORMATION is 0x400, which is 1024 bytes. That matches the
-                    // length passed to InitializeAcl, so the two must change together.
+                    _acl = LocalAlloc(0, ACL_SIZE);
                     if (_acl == IntPtr.Zero)
                     {
                         throw new InvalidOperationException(
@@ -120,7 +118,7 @@ namespace ElevationService
 
                     // InitializeAcl only writes an empty ACL header. The ACEs added next must fit
                     // in the remaining bytes or the Add calls fail.
-                    if (!InitializeAcl(_acl, 1024, ACL_REVISION))
+                    if (!InitializeAcl(_acl, ACL_SIZE, ACL_REVISION))
                     {
                         throw new InvalidOperationException(
                             $"Failed to initialize ACL. Error: {Marshal.GetLastWin32Error()}");
@@ -160,9 +158,7 @@ namespace ElevationService
                         throw new InvalidOperationException("Failed to allocate memory for security descriptor");
                     }
 
-                    // The 1 passed here is the security descriptor revision; it matches
-                    // SECURITY_DESCRIPTOR_REVISION.
-                    if (!InitializeSecurityDescriptor(_securityDescriptor, 1))
+                    if (!InitializeSecurityDescriptor(_securityDescriptor, SECURITY_DESCRIPTOR_REVISION))
                     {
                         throw new InvalidOperationException(
                             $"Failed to initialize security descriptor. Error: {Marshal.GetLastWin32Error()}");
@@ -320,13 +316,14 @@ namespace ElevationService
         private const uint PROCESS_ALL_ACCESS = 0x000F0000 | 0x00100000 | 0xFFF; // All possible process access rights
 
         // Process access rights denied to standard users
-        private const uint DENIED_ACCESS_RIGHTS = 0x00000001 | 0x00000002 | 0x00000008 |
-                                                  0x00000010 | 0x00000020 | 0x00000040 | 0x00000080 |
-                                                  0x00000100 | 0x00000200 | 0x00000400 | 0x00000800; // All process-specific rights except PROCESS_SET_SESSIONID
+        private const uint DENIED_ACCESS_RIGHTS = PROCESS_TERMINATE | PROCESS_CREATE_THREAD | PROCESS_VM_OPERATION |
+                                                  PROCESS_VM_READ | PROCESS_VM_WRITE | PROCESS_DUP_HANDLE | PROCESS_CREATE_PROCESS |
+                                                  PROCESS_SET_QUOTA | PROCESS_SET_INFORMATION | PROCESS_QUERY_INFORMATION | PROCESS_SUSPEND_RESUME; // All process-specific rights except PROCESS_SET_SESSIONID
 
         // Win32 Security Constants - Constants used in Windows security descriptor and SID handling
         private const int ACL_REVISION = 2; // ACL revision level for Access Control Lists
         private const int SECURITY_DESCRIPTOR_REVISION = 1; // Basic security descriptor format revision
+        private const int ACL_SIZE = 1024; // Bytes allocated for the ACL and its three ACEs
 
         // Well-known SID types used for identifying common Windows principals/groups
         private const int WinBuiltinUsersSid = 27; // Local Users group
